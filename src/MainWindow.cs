@@ -24,15 +24,6 @@ namespace WelveBex
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             System.IO.File.WriteAllText(path,value);
         }
-        public async Task PrepareSelectedAccount(string id)
-        {
-            if(id=="" || (Data.Get((Dictionary<string,object>)State["background"],"active",false) as bool?)!=true)return;
-            object selected=Api.RequestAccountLogin();
-            if(selected is Dictionary<string,object>cancel && Data.Text(cancel,"status","")=="cancelled")return;
-            if(!(selected is Dictionary<string,object>account) || Data.Text(account,"status","")=="disconnected")return;
-            Dictionary<string,object>preview=await Api.SendPreview(Api.NextPreviewPrompt());
-            if(!(preview is Dictionary<string,object>response) || Data.Text(response,"status","")=="disconnected")return;
-        }
         public void RefreshCurrentAccount()
         {
             foreach(var job in Data.Items(Data.Get(State,"jobs",null)).Where(item=>Data.Get(item,"autoSwitched",null) is bool && (bool)Data.Get(item,"autoSwitched",null) && Data.Num(item,"createdAt",0)>=accountSessionStarted).OrderBy(item=>Data.Num(item,"createdAt",0)))
@@ -80,7 +71,7 @@ namespace WelveBex
         }
         public async Task LoadState(bool loadBoard=true)
         {
-            State=await Api.State(); Dictionary<string,object> pool=Data.Get(State,"materials",null) as Dictionary<string,object>; if(pool!=null) pool=Data.Json.Deserialize<Dictionary<string,object>>(Data.Json.Serialize(pool));Materials=pool==null?new List<Dictionary<string,object>>():Data.Items(Data.Get(pool,"refs",null));user.Text=Data.Get((Dictionary<string,object>)State["pool"],"cyraroName",Data.Get((Dictionary<string,object>)State["pool"],"cyraroUserId","未登录"))+" 的星空";
+            State=await Client.State(); Dictionary<string,object> pool=Data.Get(State,"materials",null) as Dictionary<string,object>; if(pool!=null) pool=Data.Json.Deserialize<Dictionary<string,object>>(Data.Json.Serialize(pool));Materials=pool==null?new List<Dictionary<string,object>>():Data.Items(Data.Get(pool,"refs",null));user.Text=Data.Get((Dictionary<string,object>)State["pool"],"cyraroName",Data.Get((Dictionary<string,object>)State["pool"],"cyraroUserId","未登录"))+" 的星空";
             RefreshAccountCards();
             var loadedProjects=Data.Items(State["projects"]);
             if(loadedProjects.Count>0){Dictionary<string,object> selectedProject=loadedProjects.FirstOrDefault(item=>Data.Text(item,"id","")==((projects.SelectedItem==null)?"":Data.S(((ComboBoxItem)projects.SelectedItem).Tag)));if(selectedProject==null)selectedProject=loadedProjects[0];
@@ -103,7 +94,7 @@ namespace WelveBex
             updating=false;
             if(loadBoard)
             {
-                Board=await Api.Board(Data.Text(selectedProject,"id","proj-1"));
+                Board=await Client.Board(Data.Text(selectedProject,"id","proj-1"));
                 LoadBoard();
             }
             }
@@ -220,22 +211,12 @@ namespace WelveBex
             try{System.Windows.DragDrop.DoDragDrop(resources,new System.Windows.DataObject("InfiniteCanvasMaterial",Data.Json.Serialize(material)),System.Windows.DragDropEffects.Copy);}
             finally{popup.IsOpen=false;resources.GiveFeedback-=feedbackHandler;Surface.MaterialDropPoint=null;Surface.InvalidateVisual();}
         }
-        public async Task RemoveMaterial(Dictionary<string,object> material)
-        {
-            await Api.RemoveMaterial(material);await LoadState(false);HeaderSection("canvas");
-        }
-
         public async Task RenameMaterial(Dictionary<string,object> material,string value)
         {
             string next=(value??"").Trim();if(next==""){RefreshLists();return;}
             if(next==Data.Text(material,"refName","")){RefreshLists();return;}
             material["refName"]=next;for(int index=0;index<Nodes.Count;index++){var node=Nodes[index];if(Data.Text(node,"assetId","")==Data.Text(material,"assetId","")){var copy=new Dictionary<string,object>(node);copy["refName"]=next;Nodes[index]=copy;}}
             MarkDirty();RefreshLists();await SaveMaterials();
-        }
-
-        public async Task SaveMaterials()
-        {
-            await Api.SaveMaterials(Materials, Materials.Count<=50 && Surface.Pictures.Count>0 && Materials.All(material=>Surface.Pictures.ContainsKey(Data.Text(material,"image",""))) ? Surface.Pictures.ToDictionary(pair=>pair.Key,pair=>pair.Value) : null);
         }
 
         public static string[] DropFiles(System.Windows.IDataObject data)
@@ -252,18 +233,6 @@ namespace WelveBex
         public async Task ImportDroppedLibrary(System.Windows.IDataObject data)
         {
             await ImportLibrary(DropFiles(data));
-        }
-
-        public async Task ImportLibrary(string[] paths)
-        {
-            if(paths==null || paths.Length==0)return;
-            this.Find<Button>("DockImportLibrary").IsEnabled=false;
-            this.Find<TextBlock>("Foot").Text="正在导入素材库…";
-            Dictionary<string,object> file=await Api.ImportLibraryFiles(paths);
-            this.Find<Button>("DockImportLibrary").IsEnabled=true;
-            if(!file.ContainsKey("text") || string.IsNullOrEmpty(Data.Text(file,"text","")))return;
-            await Api.ImportLibrary(Data.Text(file,"text",""));
-            await LoadState(false);HeaderSection("canvas");
         }
 
         public void PlaceMaterial(Dictionary<string,object> material,System.Windows.Point? point=null)

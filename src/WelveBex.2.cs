@@ -109,6 +109,7 @@ namespace WelveBex
 
         async void OnClosing(object s,System.ComponentModel.CancelEventArgs e)
         {
+            if(e.Cancel)return;    // 已最小化到托盘
             if(notice!=null)notice.IsOpen=false;
             if(noticeTimer!=null)noticeTimer.Stop();
             if(closing || Testing)

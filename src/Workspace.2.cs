@@ -28,9 +28,9 @@ namespace WelveBex {
       if (Data.Text(Selected, "type") == "video") node["aspectRatio"] = Data.Text(Selected, "aspectRatio", "16:9");
       var refs = References();
       var slots = Data.D(Data.Get(Selected, "referenceSlots", null));
-      node["assetIds"] = refs.Select(x => (string)x["assetId"]).ToArray();
-      node["referenceImages"] = refs.Select(x => new Dictionary<string, object> { { "assetId", x["assetId"] }, { "url", x["url"] }, { "name", Data.Text(x as Dictionary<string, object>, "name") }, { "role", slots.ContainsKey((string)x["assetId"]) ? (string)slots[(string)x["assetId"]] : "" } }).ToArray();
-      var conn = Edges.Where(e => Data.Text(e, "toId") == Data.Text(Selected, "id")).Select(e => State().FirstOrDefault(n => Data.Text(n, "id") == Data.Text(e, "fromId"))).Where(n => n != null && Data.Text(n, "type") == "text" && Data.Text(n, "body") != "").Select(n => Data.Text(n, "body"));
+      node["assetIds"] = refs.Select(x => Data.Text(x, "assetId")).ToArray();
+      node["referenceImages"] = refs.Select(x => new Dictionary<string, object> { { "assetId", Data.Text(x, "assetId") }, { "url", Data.Text(x, "url") }, { "name", Data.Text(x as Dictionary<string, object>, "name") }, { "role", slots.ContainsKey(Data.Text(x, "assetId")) ? (string)slots[Data.Text(x, "assetId")] : "" } }).ToArray();
+      var conn = Edges.Where(e => Data.Text(e, "to") == Data.Text(Selected, "id")).Select(e => Nodes.FirstOrDefault(n => Data.Text(n, "id") == Data.Text(e, "from"))).Where(n => n != null && Data.Text(n, "type") == "text" && Data.Text(n, "body") != "").Select(n => Data.Text(n, "body"));
       node["prompt"] = string.Join("\n", conn.Concat(new[] { prompt.Text }));
       await Client.Call("/api/jobs", "POST", Data.Obj("accountId", accountId, "canvasId", Data.Text(Board, "id", ""), "node", node));
       Notify("任务已提交，请查看节点进度", false, false);
@@ -82,7 +82,7 @@ namespace WelveBex {
       return await VideoPathFor(job);
     }
 
-    async Task<string> VideoPathFor(Dictionary<string, object> sourceJob) {
+    public async Task<string> VideoPathFor(Dictionary<string, object> sourceJob) {
       if (sourceJob == null || Data.Text(sourceJob, "videoUrl", "") == "") throw new InvalidOperationException("当前任务尚无视频");
       string remoteUrl = Data.Text(sourceJob, "videoUrl", ""), folder = Path.Combine(Path.GetTempPath(), "WelveBexPreview");
       Directory.CreateDirectory(folder);

@@ -15,7 +15,7 @@ namespace WelveBex
     public partial class Workspace : Window
     {
         #region 工作台
-        async Task ImportMaterial(string[] paths, MediaPoint? point)
+        public async Task ImportMaterial(string[] paths, MediaPoint? point)
         {
             var p=point==null? Surface.World(new MediaPoint(40,40)) : point.Value;
             int i=0;
@@ -46,7 +46,7 @@ namespace WelveBex
             public string state;
             public Border preview;
             public Workspace owner;
-            public async void Retry(object sender,RoutedEventArgs args){if(state=="attention" && Convert.ToBoolean(Data.Get(job,"submitted",false)) && !Confirm("重新提交任务","原任务可能已提交到豆包，重新提交可能重复生成。确定继续？")) return; try{owner.Select(row.node); await owner.Generate();}catch(Exception ex){owner.ShowError(ex.Message);}}
+            public async void Retry(object sender,RoutedEventArgs args){if(state=="attention" && Convert.ToBoolean(Data.Get(job,"submitted",false)) && !owner.Confirm("重新提交任务","原任务可能已提交到豆包，重新提交可能重复生成。确定继续？")) return; try{owner.Select(row.node); await owner.Generate();}catch(Exception ex){owner.ShowError(ex.Message);}}
         }
         sealed class VideoPreview
         {

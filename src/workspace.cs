@@ -58,14 +58,5 @@ namespace WelveBex
             }
             await SaveMaterials(); RefreshLists(); await Surface.LoadPictures();
         }
-            async Task RenameMaterial(Dictionary<string, object> material, string value)
-            {
-                value = (value ?? "").Trim();
-                if (value.Length == 0 || value.Length > 60) throw new InvalidOperationException("素材名称请填写 1–60 个字");
-                var old = Data.Text(material, "refName");
-                if (value == old) return;
-                material["refName"] = value;
-                try { await SaveMaterials(); } catch { material["refName"] = old; throw; }
-            }
     }
 }

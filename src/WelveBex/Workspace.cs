@@ -82,6 +82,8 @@ namespace WelveBex
                 AllowsTransparency = true,
                 Background = Brushes.Transparent
             };
+            System.Windows.Controls.TextBlock TextBlock(string text, double size, FontWeight weight, Color color) => new System.Windows.Controls.TextBlock { Text = text, FontSize = size, FontWeight = weight, Foreground = new SolidColorBrush(color), TextWrapping = TextWrapping.Wrap };
+            System.Windows.Controls.Button Button(string text, Brush background, Brush foreground, double size, FontWeight weight) => new System.Windows.Controls.Button { Content = text, Background = background, Foreground = foreground, FontSize = size, FontWeight = weight, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
             TextBox input = null;
             RoutedEventHandler save = delegate(object sender, RoutedEventArgs args)
             {
@@ -178,7 +180,7 @@ namespace WelveBex
             return true;
         }
 
-        bool Confirm(string heading, string message, string confirm)
+        bool Confirm(string heading, string message, string confirm = "确定")
         {
             string value = "";
             return InputDialog(heading, message, ref value, confirm, null);

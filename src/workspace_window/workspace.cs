@@ -28,7 +28,7 @@ public partial class Workspace : Window{
  async void HideToTray(object s,RoutedEventArgs e){
   try{saveTimer.Stop();await Save();}catch(Exception ex){ShowError(ex.Message);return;}
   Cancel=false;Hide();
-  if(trayIcon!=null)trayIcon.ShowBalloonTip(2200,"无限画布","程序仍在后台运行。关闭托盘图标才会退出。",System.Windows.Forms.ToolTipIcon.Info);
+  if(tray!=null)tray.ShowBalloonTip(2200,"无限画布","程序仍在后台运行。关闭托盘图标才会退出。",System.Windows.Forms.ToolTipIcon.Info);
   SaveSettings();}
  async void WindowClosing(object s,CancelEventArgs e){if(Cancel)return;
   try{saveTimer.Stop();await Save();}catch(Exception ex){ShowError(ex.Message);}}
@@ -37,7 +37,7 @@ public partial class Workspace : Window{
  void TrayShow(object s,EventArgs e)=>Dispatcher.Invoke(delegate{Show();Activate();});
   void TrayExit(object s,EventArgs e)=>Dispatcher.Invoke(async delegate{
   try{saveTimer.Stop();await Save();}catch(Exception ex){ShowError(ex.Message);return;}
-  Cancel=false;StopProcesses();trayIcon.Visible=false;Close();});
+  Cancel=false;StopProcesses();tray.Visible=false;Close();});
  bool IsAccountInUse(Dictionary<string,object> item){
   return Data.Text(item,"id","")==accountId||loginAccountsToHide.Contains(Data.Text(item,"id",""))||HasAccountWork(Data.Text(item,"id",""));
  }

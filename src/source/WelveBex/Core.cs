@@ -20,6 +20,11 @@ public static class Data
         public static List<Dictionary<string,object>> Items(object v)=> v is IEnumerable && !(v is string)?((IEnumerable)v).Cast<object>().Select(D).ToList():new List<Dictionary<string,object>>();
         public static Dictionary<string,object> Obj(params object[] pairs){var r=new Dictionary<string,object>();for(int i=0;i<pairs.Length;i+=2)r[(string)pairs[i]]=pairs[i+1];return r;}
         public static JavaScriptSerializer Json=new JavaScriptSerializer{MaxJsonLength=30000000};
+        public static bool B(object v,string key){bool b;return bool.TryParse(S(Get(v,key,null)),out b)&&b;}
+        public static ICollection<string> Keys(object v)=>D(v).Keys;
+        public static bool Is(this Dictionary<string,object> v,string key,string value)=>Text(v,key)==value;
+        /// 节点最近的一个任务；没有时为 null。
+        public static Dictionary<string,object> NodeFor(object node,object jobs)=>node==null?null:Items(jobs).LastOrDefault(j=>Text(j,"nodeId")==Text(node,"id"));
     }
 public class Api
     {
@@ -28,6 +33,33 @@ public class Api
             byte[] data=await Bytes(route,method,value);
             return Data.Json.DeserializeObject(Encoding.UTF8.GetString(data));
         }
+        public async Task<Dictionary<string,object>> Call(string route,object value)=>Data.D(await Call("/api/"+route,"POST",value));
+        async Task<Dictionary<string,object>> Post(string route,params object[] pairs)=>Data.D(await Call(route,"POST",Data.Obj(pairs)));
+        public async Task<Dictionary<string,object>> State()=>Data.D(await Call("/api/state"));
+        public async Task<Dictionary<string,object>> Board(string id)=>Data.D(await Call("/api/board?canvasId="+Uri.EscapeDataString(id)));
+        public Task Save(string id,List<Dictionary<string,object>> nodes,List<Dictionary<string,object>> edges,Dictionary<string,object> state)=>Call("/api/board","PUT",Data.Obj("canvasId",id,"board",Data.Obj("nodes",nodes,"edges",edges)));
+        public Task<Dictionary<string,object>> CreateBoard()=>Post("/api/canvases");
+        public Task<Dictionary<string,object>> RenameBoard(string id,string name)=>Post("/api/canvas-rename","canvasId",id,"name",name);
+        public Task<Dictionary<string,object>> Sync(string id)=>Post("/api/sync","canvasId",id);
+        public Task<Dictionary<string,object>> RefreshAccountPages()=>Post("/api/account-pages/refresh");
+        public async Task<Dictionary<string,object>> CheckAppUpdate()=>Data.D(await Call("/api/app-update"));
+        /// 启动已下载并校验过的安装包，随后由调用方退出程序。
+        public void InstallDownloadedUpdate(string file)=>System.Diagnostics.Process.Start(file);
+        public static string PathKind(string file){string ext=Path.GetExtension(file).ToLowerInvariant();return new[]{".jpg",".jpeg",".png",".webp",".gif",".bmp"}.Contains(ext)?"image":new[]{".mp4",".mov",".m4v",".webm",".mpeg",".mpg",".3gp"}.Contains(ext)?"video":"file";}
+        static readonly Dictionary<string,string> Mime=new Dictionary<string,string>{{".jpg","image/jpeg"},{".jpeg","image/jpeg"},{".png","image/png"},{".webp","image/webp"},{".gif","image/gif"},{".bmp","image/bmp"},{".mp4","video/mp4"},{".m4v","video/mp4"},{".mov","video/quicktime"},{".webm","video/webm"},{".mpeg","video/mpeg"},{".mpg","video/mpeg"},{".3gp","video/3gpp"}};
+        /// 以 data URL 上传本地图片或视频，服务端存为素材并返回该素材。
+        public Task<Dictionary<string,object>> Upload(string canvasId,string file){string mime;if(!Mime.TryGetValue(Path.GetExtension(file).ToLowerInvariant(),out mime))throw new InvalidOperationException("不支持的素材格式");return Post("/api/upload","canvasId",canvasId,"name",Path.GetFileNameWithoutExtension(file),"data","data:"+mime+";base64,"+Convert.ToBase64String(File.ReadAllBytes(file)));}
+        public Task<Dictionary<string,object>> AddAccount()=>Post("/api/accounts");
+        public Task<Dictionary<string,object>> SwitchAccount(string id)=>Post("/api/account-select","id",id);
+        public Task<Dictionary<string,object>> OpenAccount(string id)=>Post("/api/login","id",id);
+        public Task<Dictionary<string,object>> HideAccount(string id,bool hide)=>Post("/api/browser-view","id",id,"show",!hide);
+        public async Task<Dictionary<string,object>> RemoveAccount(string id)=>Data.D(await Call("/api/account","DELETE",Data.Obj("id",id)));
+        public Task<Dictionary<string,object>> CancelTask(string id)=>Post("/api/cancel","id",id);
+        public Task<Dictionary<string,object>> RestoreTask(string id)=>Post("/api/restore-job","id",id);
+        public Task<Dictionary<string,object>> ResumeTask(string id,string stage)=>Post("/api/resume","id",id,"stage",stage);
+        public Task<Dictionary<string,object>> ResolveTask(string id)=>Post("/api/resolve-video","id",id);
+        /// 退出平台账号：服务端注销令牌，本地清空。
+        public void Close(){if(Token!="")try{Bytes("/auth/logout","POST",Data.Obj()).Wait(5000);}catch(AggregateException){}Token="";UserId="";}
         public Task<byte[]> Bytes(string route,string method="GET",object value=null)=>Task.Run(()=>{   var r=(HttpWebRequest)WebRequest.Create(Base+route);r.Method=method;
             // 本地助手通常与流程在同一台机器上运行；此处绕开系统代理，
             // 避免局域网代理把 127.0.0.1 请求转发到流程所在机器。
