@@ -178,7 +178,9 @@ def web_status(b, st, u, q): a = signed_in(acct(st, b)); return {k: a[k] for k i
 def refresh_pages(b, st, u, q): [signed_in(a) for a in st["accounts"]]; return {"accounts": st["accounts"]}
 
 def browser_view(b, st, u, q):
-    a, show = acct(st, b), b.get("show") in (True, 1, "true", "1"); a.update(hidden=not show, currentPage=show); return a
+    a, show = acct(st, b), b.get("show") in (True, 1, "true", "1"); a.update(hidden=not show, currentPage=show)
+    if show and a["status"] == "closed": a.update(status="waiting_login", webStatus="waiting_login")  # a shown window opens on the login page
+    return a
 
 def select_account(b, st, u, q): st["activeAccountId"] = acct(st, b)["id"]; return {"ok": True, "id": st["activeAccountId"]}
 

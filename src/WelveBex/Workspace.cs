@@ -32,6 +32,7 @@ namespace WelveBex
                 MarkDirty();
                 await Save();
                 await Client.Call("/api/canvas-rename", "POST", Data.Obj("canvasId", Data.Text(Board, "id", ""), "name", Data.Text(board, "name", "导入画布")));
+                await LoadProjects();
                 await LoadState(true);
             }
             catch (Exception error)
