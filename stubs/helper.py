@@ -161,7 +161,7 @@ def resolve_video(b, st, u, q):
 
 def add_account(b, st, u, q):
     n = st["seq"]["account"] = st["seq"].get("account", 0) + 1
-    a = {"id": uid(), "name": f"豆包账号 {n}", "title": f"豆包 {n}", "cyraroName": "", "status": "closed", "webStatus": "closed",
+    a = {"id": uid(), "name": f"豆包账号 {n}", "title": f"豆包 {n}", "status": "closed", "webStatus": "closed",
          "hidden": True, "currentPage": False, "createdAt": now(), "number": n}
     st["accounts"].append(a); return {"account": a, "accounts": st["accounts"]}
 
@@ -174,7 +174,7 @@ def signed_in(a):  # the "QR scan" of the stand-in: waiting accounts sign in on 
     if a["status"] == "waiting_login": a.update(status="logged_in", webStatus="logged_in", cyraroName=f"豆包用户 {a.get('number', '')}".strip())
     return a
 
-def web_status(b, st, u, q): a = signed_in(acct(st, b)); return {k: a[k] for k in ("status", "webStatus", "cyraroName")}
+def web_status(b, st, u, q): a = signed_in(acct(st, b)); return {k: a[k] for k in ("status", "webStatus", "cyraroName") if k in a}
 def refresh_pages(b, st, u, q): [signed_in(a) for a in st["accounts"]]; return {"accounts": st["accounts"]}
 
 def browser_view(b, st, u, q):
