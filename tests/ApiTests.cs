@@ -79,7 +79,7 @@ public class ApiTests
     {
         var client = await helper.SignedIn();
         string id = Data.Text(await client.CreateBoard(), "id");
-        await client.RenameBoard(id, "分镜");
+        await client.Call("/api/canvas-rename", "POST", Data.Obj("canvasId", id, "name", "分镜"));
         var nodes = new List<Dictionary<string, object>> { Data.Obj("id", "n1", "type", "video", "x", 10, "y", 20), Data.Obj("id", "n2", "type", "text") };
         await client.Save(id, nodes, new List<Dictionary<string, object>> { Data.Obj("from", "n2", "to", "n1") }, new Dictionary<string, object>());
         var board = await client.Board(id);
@@ -105,6 +105,9 @@ public class ApiTests
             Assert.Equal(bytes, await client.Bytes(Data.Text(material, "image")));
             var refs = Data.Items(Data.Get(Data.Get(await client.State(), "materials"), "refs"));
             Assert.Equal(Data.Text(material, "id"), Data.Text(Assert.Single(refs), "id"));
+            refs[0]["refName"] = "主角";
+            await client.Call("/api/materials", "PUT", Data.Obj("materials", refs));
+            Assert.Equal("主角", Data.Text(Data.Items(Data.Get(Data.Get(await client.State(), "materials"), "refs"))[0], "refName"));
         }
         finally { File.Delete(file); }
     }
@@ -135,6 +138,17 @@ public class ApiTests
         }
         finally { File.Delete(source); File.Delete(target); }
         Assert.Equal("视频尚未生成", await Refused(async () => await client.ResolveTask(Data.Text(await submit(), "id"))));
+    }
+
+    [Fact]
+    public async Task SyncStepsTheBoardsJobsAndRefreshesAccountPages()
+    {
+        var client = await helper.SignedIn();
+        string account = Data.Text(Data.Get(await client.AddAccount(), "account"), "id"), board = Data.Text(await client.CreateBoard(), "id");
+        await client.OpenAccount(account);
+        await client.Call("/api/jobs", "POST", Data.Obj("accountId", account, "canvasId", board, "node", Data.Obj("id", "n1", "kind", "video", "prompt", "雨夜")));
+        Assert.Equal("running", Data.Text(Data.Items(Data.Get(await client.Sync(board), "jobs"))[0], "status"));
+        Assert.Equal("logged_in", Data.Text(Data.Items(Data.Get(await client.RefreshAccountPages(), "accounts"))[0], "webStatus"));
     }
 
     [Fact]

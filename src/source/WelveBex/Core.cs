@@ -39,7 +39,6 @@ public class Api
         public async Task<Dictionary<string,object>> Board(string id)=>Data.D(await Call("/api/board?canvasId="+Uri.EscapeDataString(id)));
         public Task Save(string id,List<Dictionary<string,object>> nodes,List<Dictionary<string,object>> edges,Dictionary<string,object> state)=>Call("/api/board","PUT",Data.Obj("canvasId",id,"board",Data.Obj("nodes",nodes,"edges",edges)));
         public Task<Dictionary<string,object>> CreateBoard()=>Post("/api/canvases");
-        public Task<Dictionary<string,object>> RenameBoard(string id,string name)=>Post("/api/canvas-rename","canvasId",id,"name",name);
         public Task<Dictionary<string,object>> Sync(string id)=>Post("/api/sync","canvasId",id);
         public Task<Dictionary<string,object>> RefreshAccountPages()=>Post("/api/account-pages/refresh");
         public async Task<Dictionary<string,object>> CheckAppUpdate()=>Data.D(await Call("/api/app-update"));
