@@ -44,8 +44,8 @@ public class Api
         public async Task<Dictionary<string,object>> CheckAppUpdate()=>Data.D(await Call("/api/app-update"));
         /// 启动已下载并校验过的安装包，随后由调用方退出程序。
         public void InstallDownloadedUpdate(string file)=>System.Diagnostics.Process.Start(file);
-        public static string PathKind(string file){string ext=Path.GetExtension(file).ToLowerInvariant();return new[]{".jpg",".jpeg",".png",".webp",".gif",".bmp"}.Contains(ext)?"image":new[]{".mp4",".mov",".m4v",".webm",".mpeg",".mpg",".3gp"}.Contains(ext)?"video":"file";}
         static readonly Dictionary<string,string> Mime=new Dictionary<string,string>{{".jpg","image/jpeg"},{".jpeg","image/jpeg"},{".png","image/png"},{".webp","image/webp"},{".gif","image/gif"},{".bmp","image/bmp"},{".mp4","video/mp4"},{".m4v","video/mp4"},{".mov","video/quicktime"},{".webm","video/webm"},{".mpeg","video/mpeg"},{".mpg","video/mpeg"},{".3gp","video/3gpp"}};
+        public static string PathKind(string file){string mime;return Mime.TryGetValue(Path.GetExtension(file).ToLowerInvariant(),out mime)?mime.Remove(mime.IndexOf('/')):"file";}
         /// 以 data URL 上传本地图片或视频，服务端存为素材并返回该素材。
         public Task<Dictionary<string,object>> Upload(string canvasId,string file){string mime;if(!Mime.TryGetValue(Path.GetExtension(file).ToLowerInvariant(),out mime))throw new InvalidOperationException("不支持的素材格式");return Post("/api/upload","canvasId",canvasId,"name",Path.GetFileNameWithoutExtension(file),"data","data:"+mime+";base64,"+Convert.ToBase64String(File.ReadAllBytes(file)));}
         public Task<Dictionary<string,object>> AddAccount()=>Post("/api/accounts");
