@@ -57,7 +57,7 @@ namespace WelveBex
         void RefreshAll() { RefreshLists(); RefreshAccountCards(); }
         void RefreshAccounts() => RefreshAccountCards();
         void ClearTasks() { tasks.Items.Clear(); taskCardsSignature = null; }
-        Task RefreshAssetInspector() { RefreshReferences(); return Surface.LoadPictures(); }
+        Task RefreshAssetInspector() { RefreshReferences(); return Task.CompletedTask; }
         /// 账号列表项对应的账号（项的 Tag 为账号 id）。
         Dictionary<string,object> ListItemData(object item) => Account(Data.S((item as ListBoxItem)?.Tag));
         Dictionary<string,object> Account(string id) => Data.Items(Data.Get(State, "accounts")).FirstOrDefault(a => a.Is("id", id));
