@@ -73,6 +73,7 @@ namespace WelveBex
         {
             State=await Client.State(); Dictionary<string,object> pool=Data.Get(State,"materials",null) as Dictionary<string,object>; if(pool!=null) pool=Data.Json.Deserialize<Dictionary<string,object>>(Data.Json.Serialize(pool));Materials=pool==null?new List<Dictionary<string,object>>():Data.Items(Data.Get(pool,"refs",null));user.Text=Data.Get((Dictionary<string,object>)State["pool"],"cyraroName",Data.Get((Dictionary<string,object>)State["pool"],"cyraroUserId","未登录"))+" 的星空";
             RefreshAccountCards();
+            RefreshLists();
             var loadedProjects=Data.Items(State["projects"]);
             if(loadedProjects.Count>0){Dictionary<string,object> selectedProject=loadedProjects.FirstOrDefault(item=>Data.Text(item,"id","")==((projects.SelectedItem==null)?"":Data.S(((ComboBoxItem)projects.SelectedItem).Tag)));if(selectedProject==null)selectedProject=loadedProjects[0];
             updating=true;

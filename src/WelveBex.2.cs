@@ -64,6 +64,7 @@ namespace WelveBex
                 var st=await Client.Call("/api/state","GET");
                 var data=Data.D(st);
                 State["jobs"]=Data.Get(data,"jobs",null);
+                State["accounts"]=Data.Get(data,"accounts",null);
                 RefreshTasks();
                 UpdateTask();
                 Surface.InvalidateVisual();
@@ -93,7 +94,7 @@ namespace WelveBex
                 if(!dirty&&!saving&&!Surface.IsMouseCaptured&&!prompt.IsKeyboardFocusWithin&&!name.IsKeyboardFocusWithin&&!duration.IsKeyboardFocusWithin)
                 {
                     var bd=Data.Get(Data.Get(data,"canvases",null),Data.Text(Board,"id",""),null);
-                    if(bd!=null && (Data.Json.Serialize(Data.Get(bd,"nodes",null))!=Data.Json.Serialize(Nodes) || Data.Json.Serialize(Data.Get(bd,"edges",null))!=Data.Json.Serialize(Edges) || Data.Text(bd,"name","")!=Data.Text(Board,"name","")))
+                    if(bd!=null && (!Data.Same(Data.Get(bd,"nodes",null),Nodes) || !Data.Same(Data.Get(bd,"edges",null),Edges) || Data.Text(bd,"name","")!=Data.Text(Board,"name","")))
                     {
                         Board=Data.D(bd);
                         LoadBoard();

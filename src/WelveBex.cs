@@ -38,6 +38,7 @@ namespace WelveBex
                     media.Loaded += (sender, args) => { active = true; media.Position = TimeSpan.Zero; media.Play(); };
                     media.MediaOpened += (sender, args) => { if (!active) { active = true; media.Position = TimeSpan.Zero; media.Play(); } };
                     media.Unloaded += (sender, args) => active = false;
+                    VideoPreview video = new VideoPreview { card = new TaskCard { job = task, preview = preview, owner = this }, media = media }; media.Loaded += video.ShowVideoOutput; media.Unloaded += video.HideVideoOutput;
                     preview.Child = media;
                 }
                 stack.Children.Add(preview);
@@ -109,11 +110,10 @@ namespace WelveBex
             {
                 Cursor = EditorEdge(args.GetPosition(panel), panel) == 0 ? System.Windows.Input.Cursors.Arrow : EditorEdge(args.GetPosition(panel), panel) == 2 ? System.Windows.Input.Cursors.SizeWE : EditorEdge(args.GetPosition(panel), panel) == 8 ? System.Windows.Input.Cursors.SizeNS : System.Windows.Input.Cursors.SizeNWSE;
                 if (editorResizeEdges == 0 || args.LeftButton != System.Windows.Input.MouseButtonState.Pressed || Surface == null) return;
-                double scale = Surface.Zoom;
-                if ((editorResizeEdges & 1) != 0) { editorWidth -= args.GetPosition(panel).X / scale; editorOffsetX += args.GetPosition(panel).X / scale; }
-                if ((editorResizeEdges & 2) != 0) editorWidth = args.GetPosition(panel).X / scale;
-                if ((editorResizeEdges & 4) != 0) { editorHeight -= args.GetPosition(panel).Y / scale; editorOffsetY += args.GetPosition(panel).Y / scale; }
-                if ((editorResizeEdges & 8) != 0) editorHeight = args.GetPosition(panel).Y / scale;
+                if ((editorResizeEdges & 1) != 0) { editorWidth -= args.GetPosition(panel).X; editorOffsetX += args.GetPosition(panel).X; }
+                if ((editorResizeEdges & 2) != 0) editorWidth = args.GetPosition(panel).X;
+                if ((editorResizeEdges & 4) != 0) { editorHeight -= args.GetPosition(panel).Y; editorOffsetY += args.GetPosition(panel).Y; }
+                if ((editorResizeEdges & 8) != 0) editorHeight = args.GetPosition(panel).Y;
                 ResizeFloatingEditor(editorWidth, editorHeight); args.Handled = true;
             };
             panel.PreviewMouseLeftButtonUp += delegate(object sender, System.Windows.Input.MouseButtonEventArgs args)

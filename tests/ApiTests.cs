@@ -81,13 +81,29 @@ public class ApiTests
         string id = Data.Text(await client.CreateBoard(), "id");
         await client.Call("/api/canvas-rename", "POST", Data.Obj("canvasId", id, "name", "分镜"));
         var nodes = new List<Dictionary<string, object>> { Data.Obj("id", "n1", "type", "video", "x", 10, "y", 20), Data.Obj("id", "n2", "type", "text") };
-        await client.Save(id, nodes, new List<Dictionary<string, object>> { Data.Obj("from", "n2", "to", "n1") }, new Dictionary<string, object>());
+        await client.Save(id, nodes, new List<Dictionary<string, object>> { Data.Obj("from", "n2", "to", "n1") }, Data.Obj("view", Data.Obj("x", -120.5, "y", 30, "z", 1.2)));
         var board = await client.Board(id);
         Assert.Equal("分镜", Data.Text(board, "name"));
         Assert.Equal(new[] { "n1", "n2" }, Data.Items(Data.Get(board, "nodes")).Select(n => Data.Text(n, "id")));
         Assert.Equal("n2", Data.Text(Data.Items(Data.Get(board, "edges"))[0], "from"));
-        Assert.Equal(0.7, Data.Num(Data.Get(board, "view"), "z"));
+        Assert.Equal(1.2, Data.Num(Data.Get(board, "view"), "z"));
+        Assert.Equal(-120.5, Data.Num(Data.Get(board, "view"), "x"));
         Assert.Equal("画布不存在", await Refused(() => client.Board("missing")));
+    }
+
+    [Fact]
+    public async Task PollSeesOnlyChangesMadeElsewhere()
+    {
+        var client = await helper.SignedIn();
+        string id = Data.Text(await client.CreateBoard(), "id");
+        var nodes = new List<Dictionary<string, object>> { Data.Obj("id", "n1", "type", "video", "x", 5640.0 / 7, "y", 805.7142857142858) };
+        var edges = new List<Dictionary<string, object>>();
+        await client.Save(id, nodes, edges, Data.Obj());
+        Func<Task<object>> helperNodes = async () => Data.Get(Data.Get(Data.Get(await client.State(), "canvases"), id), "nodes");
+        Assert.True(Data.Same(await helperNodes(), nodes));
+        var moved = new List<Dictionary<string, object>> { new Dictionary<string, object>(nodes[0]) { ["x"] = 5641.0 / 7 } };
+        await client.Save(id, moved, edges, Data.Obj());
+        Assert.False(Data.Same(await helperNodes(), nodes));
     }
 
     [Fact]

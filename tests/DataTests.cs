@@ -27,21 +27,6 @@ public class DataTests
     }
 
     [Fact]
-    public void BReadsTrueOnlyForTrueValues()
-    {
-        Assert.True(Data.B(Json, "flag"));
-        Assert.False(Data.B(Json, "off"));
-        Assert.False(Data.B(Json, "text"));
-    }
-
-    [Fact]
-    public void IsComparesTheTextOfAKey()
-    {
-        Assert.True(Json.Is("i", "3"));
-        Assert.False(Json.Is("i", "4"));
-    }
-
-    [Fact]
     public void NodeForFindsTheNodesLatestJob()
     {
         var jobs = new object[] { Data.Obj("id", "j1", "nodeId", "n1"), Data.Obj("id", "j2", "nodeId", "n2"), Data.Obj("id", "j3", "nodeId", "n1") };

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 namespace WelveBex
@@ -25,6 +26,8 @@ public static class Data
         public static bool Is(this Dictionary<string,object> v,string key,string value)=>Text(v,key)==value;
         /// 节点最近的一个任务；没有时为 null。
         public static Dictionary<string,object> NodeFor(object node,object jobs)=>node==null?null:Items(jobs).LastOrDefault(j=>Text(j,"nodeId")==Text(node,"id"));
+        /// 两份 JSON 数据是否相同；数字按 15 位有效数字比较，本机算出的 double 与助手存回的同一个数视为相同。
+        public static bool Same(object a,object b){Func<object,string> text=v=>Regex.Replace(Json.Serialize(v),@"(?<=[:,\[])-?\d+(\.\d+)?([eE][-+]?\d+)?(?=[,\]}])",m=>double.TryParse(m.Value,NumberStyles.Float,CultureInfo.InvariantCulture,out double n)?n.ToString("G15",CultureInfo.InvariantCulture):m.Value);return text(a)==text(b);}
     }
 public class Api
     {
@@ -37,7 +40,8 @@ public class Api
         async Task<Dictionary<string,object>> Post(string route,params object[] pairs)=>Data.D(await Call(route,"POST",Data.Obj(pairs)));
         public async Task<Dictionary<string,object>> State()=>Data.D(await Call("/api/state"));
         public async Task<Dictionary<string,object>> Board(string id)=>Data.D(await Call("/api/board?canvasId="+Uri.EscapeDataString(id)));
-        public Task Save(string id,List<Dictionary<string,object>> nodes,List<Dictionary<string,object>> edges,Dictionary<string,object> state)=>Call("/api/board","PUT",Data.Obj("canvasId",id,"board",Data.Obj("nodes",nodes,"edges",edges)));
+        /// 自动保存：节点、连线和画布的视图（board 的 view）。
+        public Task Save(string id,List<Dictionary<string,object>> nodes,List<Dictionary<string,object>> edges,Dictionary<string,object> board)=>Call("/api/board","PUT",Data.Obj("canvasId",id,"board",Data.Obj("nodes",nodes,"edges",edges,"view",Data.Get(board,"view"))));
         public Task<Dictionary<string,object>> CreateBoard()=>Post("/api/canvases");
         public Task<Dictionary<string,object>> Sync(string id)=>Post("/api/sync","canvasId",id);
         public Task<Dictionary<string,object>> RefreshAccountPages()=>Post("/api/account-pages/refresh");
