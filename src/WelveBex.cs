@@ -34,10 +34,6 @@ namespace WelveBex
                 if (Data.Text(task, "videoUrl") != "")
                 {
                     MediaElement media = new MediaElement { LoadedBehavior = MediaState.Manual, UnloadedBehavior = MediaState.Close, Volume = 0, Stretch = Stretch.Uniform, IsHitTestVisible = false };
-                    bool active = false;
-                    media.Loaded += (sender, args) => { active = true; media.Position = TimeSpan.Zero; media.Play(); };
-                    media.MediaOpened += (sender, args) => { if (!active) { active = true; media.Position = TimeSpan.Zero; media.Play(); } };
-                    media.Unloaded += (sender, args) => active = false;
                     VideoPreview video = new VideoPreview { card = new TaskCard { job = task, preview = preview, owner = this }, media = media }; media.Loaded += video.ShowVideoOutput; media.Unloaded += video.HideVideoOutput;
                     preview.Child = media;
                 }
