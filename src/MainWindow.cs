@@ -181,7 +181,7 @@ namespace WelveBex
                 if(scroll==null)return;
                 scrollEvents.Handled=true;
                 double startingTarget=timer.IsEnabled?target:scroll.Value;
-                target=Math.Max(0,Math.Min(resources.ActualHeight*2.8,startingTarget-scrollEvents.Delta*0.42));
+                target=Math.Max(0,Math.Min(scroll.Maximum,startingTarget-scrollEvents.Delta*0.42));
                 timer.Start();
             });
             Closed+=delegate{timer.Stop();};
@@ -206,7 +206,7 @@ namespace WelveBex
             if(Surface.Pictures.TryGetValue(Data.Text(material,"image",""),out preview))feedback.Children.Add(new Image{Source=(System.Windows.Media.ImageSource)preview,Width=100,Height=82,Stretch=System.Windows.Media.Stretch.Uniform,Margin=new System.Windows.Thickness(0,0,0,6)});
             feedback.Children.Add(new TextBlock{Text=Data.Text(material,"refName","素材"),Foreground=System.Windows.Media.Brushes.White,FontSize=11,TextTrimming=System.Windows.TextTrimming.CharacterEllipsis});
             var popup=new System.Windows.Controls.Primitives.Popup{AllowsTransparency=true,IsHitTestVisible=false,Placement=System.Windows.Controls.Primitives.PlacementMode.AbsolutePoint,Child=new Border{Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(245,38,38,38)),BorderBrush=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(182,182,182)),BorderThickness=new System.Windows.Thickness(.6),CornerRadius=new System.Windows.CornerRadius(12),Padding=new System.Windows.Thickness(12),Child=feedback}};
-            System.Windows.GiveFeedbackEventHandler feedbackHandler=new System.Windows.GiveFeedbackEventHandler(delegate(object sender,System.Windows.GiveFeedbackEventArgs events){System.Drawing.Point cursor=System.Windows.Forms.Control.MousePosition;popup.HorizontalOffset=cursor.X+16;popup.VerticalOffset=cursor.Y-feedback.Height*.18;Surface.MaterialDropPoint=Surface.ScreenToWorldPoint(System.Windows.Forms.Control.MousePosition);Surface.InvalidateVisual();events.UseDefaultCursors=true;events.Handled=true;});
+            System.Windows.GiveFeedbackEventHandler feedbackHandler=new System.Windows.GiveFeedbackEventHandler(delegate(object sender,System.Windows.GiveFeedbackEventArgs events){System.Drawing.Point cursor=System.Windows.Forms.Control.MousePosition;popup.HorizontalOffset=cursor.X+16;popup.VerticalOffset=cursor.Y-feedback.ActualHeight*.18;Surface.MaterialDropPoint=Surface.ScreenToWorldPoint(System.Windows.Forms.Control.MousePosition);Surface.InvalidateVisual();events.UseDefaultCursors=true;events.Handled=true;});
             resources.GiveFeedback+=feedbackHandler;
             popup.IsOpen=true;
             try{System.Windows.DragDrop.DoDragDrop(resources,new System.Windows.DataObject("InfiniteCanvasMaterial",Data.Json.Serialize(material)),System.Windows.DragDropEffects.Copy);}
@@ -225,7 +225,7 @@ namespace WelveBex
             try
             {
                 if(data.GetDataPresent(System.Windows.DataFormats.FileDrop,true) && data.GetData(System.Windows.DataFormats.FileDrop,true) is string[] files)return files.Where(System.IO.File.Exists).ToArray();
-                if(data.GetDataPresent(System.Windows.DataFormats.UnicodeText,true))return Data.S(data.GetData(System.Windows.DataFormats.UnicodeText,true)).Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).Select(value=>value.Trim().Trim('"')).Select(value=>value.StartsWith("file://",StringComparison.OrdinalIgnoreCase)?new Uri(value).LocalPath:value).Where(System.IO.File.Exists).ToArray();
+                if(data.GetDataPresent(System.Windows.DataFormats.UnicodeText,true))return Data.S(data.GetData(System.Windows.DataFormats.UnicodeText,true)).Split(new[]{'\r','\n'},StringSplitOptions.RemoveEmptyEntries).Select(value=>value.Trim().Trim('"')).Select(value=>value.StartsWith("file://",StringComparison.OrdinalIgnoreCase)&&Uri.TryCreate(value,UriKind.Absolute,out Uri uri)?uri.LocalPath:value).Where(System.IO.File.Exists).ToArray();
             }
             catch{}
             return new string[0];

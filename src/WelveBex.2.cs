@@ -120,7 +120,7 @@ namespace WelveBex
             e.Cancel=true;
             if(!IsEnabled)
             {
-                closing=true;Close();return;
+                closing=true;Dispatcher.BeginInvoke(new Action(Close));return;
             }
             IsEnabled=false;
             poll.Stop();

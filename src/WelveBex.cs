@@ -104,11 +104,11 @@ namespace WelveBex
             };
             panel.PreviewMouseMove += delegate(object sender, System.Windows.Input.MouseEventArgs args)
             {
-                Cursor = EditorEdge(args.GetPosition(panel), panel) == 0 ? System.Windows.Input.Cursors.Arrow : EditorEdge(args.GetPosition(panel), panel) == 2 ? System.Windows.Input.Cursors.SizeWE : EditorEdge(args.GetPosition(panel), panel) == 8 ? System.Windows.Input.Cursors.SizeNS : System.Windows.Input.Cursors.SizeNWSE;
+                int edge = EditorEdge(args.GetPosition(panel), panel); Cursor = edge == 0 ? System.Windows.Input.Cursors.Arrow : (edge & 12) == 0 ? System.Windows.Input.Cursors.SizeWE : (edge & 3) == 0 ? System.Windows.Input.Cursors.SizeNS : edge == 6 || edge == 9 ? System.Windows.Input.Cursors.SizeNESW : System.Windows.Input.Cursors.SizeNWSE;
                 if (editorResizeEdges == 0 || args.LeftButton != System.Windows.Input.MouseButtonState.Pressed || Surface == null) return;
-                if ((editorResizeEdges & 1) != 0) { editorWidth -= args.GetPosition(panel).X; editorOffsetX += args.GetPosition(panel).X; }
+                if ((editorResizeEdges & 1) != 0) { double right = editorOffsetX + editorWidth; ResizeFloatingEditor(editorWidth - args.GetPosition(panel).X, editorHeight); editorOffsetX = right - editorWidth; }
                 if ((editorResizeEdges & 2) != 0) editorWidth = args.GetPosition(panel).X;
-                if ((editorResizeEdges & 4) != 0) { editorHeight -= args.GetPosition(panel).Y; editorOffsetY += args.GetPosition(panel).Y; }
+                if ((editorResizeEdges & 4) != 0) { double bottom = editorOffsetY + editorHeight; ResizeFloatingEditor(editorWidth, editorHeight - args.GetPosition(panel).Y); editorOffsetY = bottom - editorHeight; }
                 if ((editorResizeEdges & 8) != 0) editorHeight = args.GetPosition(panel).Y;
                 ResizeFloatingEditor(editorWidth, editorHeight); args.Handled = true;
             };

@@ -29,7 +29,7 @@ namespace WelveBex {
       var refs = References();
       var slots = Data.D(Data.Get(Selected, "referenceSlots", null));
       node["assetIds"] = refs.Select(x => Data.Text(x, "assetId")).ToArray();
-      node["referenceImages"] = refs.Select(x => new Dictionary<string, object> { { "assetId", Data.Text(x, "assetId") }, { "url", Data.Text(x, "image") }, { "name", Data.Text(x, "refName") }, { "role", slots.ContainsKey(Data.Text(x, "assetId")) ? (string)slots[Data.Text(x, "assetId")] : "" } }).ToArray();
+      node["referenceImages"] = refs.Select(x => new Dictionary<string, object> { { "assetId", Data.Text(x, "assetId") }, { "url", Data.Text(x, "image") }, { "name", Data.Text(x, "refName") }, { "role", Data.Text(slots, Data.Text(x, "id")) } }).ToArray();
       var conn = Edges.Where(e => Data.Text(e, "to") == Data.Text(Selected, "id")).Select(e => Nodes.FirstOrDefault(n => Data.Text(n, "id") == Data.Text(e, "from"))).Where(n => n != null && Data.Text(n, "type") == "text" && Data.Text(n, "prompt") != "").Select(n => Data.Text(n, "prompt"));
       node["prompt"] = string.Join("\n", conn.Concat(new[] { prompt.Text }));
       await Client.Call("/api/jobs", "POST", Data.Obj("accountId", accountId, "canvasId", Data.Text(Board, "id", ""), "node", node));

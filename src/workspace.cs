@@ -46,6 +46,7 @@ namespace WelveBex
         }
         async Task ImportLibrary(string[] paths)
         {
+            try {
             foreach (var path in paths)
             {
                 var extension = Path.GetExtension(path).ToLowerInvariant();
@@ -56,7 +57,8 @@ namespace WelveBex
                 var imported = Data.D(await Client.Call("/api/upload", "POST", Data.Obj("canvasId", Data.Text(Board, "id"), "data", data)));
                 imported["id"] = Guid.NewGuid().ToString(); imported["refName"] = Path.GetFileNameWithoutExtension(path); imported["category"] = "未分类"; Materials.Add(imported);
             }
-            await SaveMaterials(); RefreshLists(); await Surface.LoadPictures();
+            } finally { await SaveMaterials(); RefreshLists(); }
+            await Surface.LoadPictures();
         }
     }
 }

@@ -76,6 +76,7 @@ namespace WelveBex
         {
             var dialog = new Window
             {
+                Owner = this,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 WindowStyle = WindowStyle.None,
                 ResizeMode = ResizeMode.NoResize,

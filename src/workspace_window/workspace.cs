@@ -30,8 +30,8 @@ public partial class Workspace : Window{
   Cancel=false;Hide();
   if(tray!=null)tray.ShowBalloonTip(2200,"无限画布","程序仍在后台运行。关闭托盘图标才会退出。",System.Windows.Forms.ToolTipIcon.Info);
   SaveSettings();}
- async void WindowClosing(object s,CancelEventArgs e){if(Cancel)return;
-  try{saveTimer.Stop();await Save();}catch(Exception ex){ShowError(ex.Message);}}
+ async void WindowClosing(object s,CancelEventArgs e){if(Cancel)return;e.Cancel=true;
+  try{saveTimer.Stop();await Save();}catch(Exception ex){ShowError(ex.Message);}Cancel=true;Close();}
  void TrayOpen(object s,EventArgs e)=>Dispatcher.Invoke(delegate{
   Show();WindowState=WindowState.Normal;Activate();});
  void TrayShow(object s,EventArgs e)=>Dispatcher.Invoke(delegate{Show();Activate();});

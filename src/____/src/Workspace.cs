@@ -43,7 +43,7 @@ public bool HasActiveJobs()=>Data.Items(Data.Get(State,"jobs",null)).Any(task=>n
 public string TaskAccountHealth(Dictionary<string,object> n){string key=Data.Text(TaskFor(n),"accountId",accountId);var owner=Data.Items(Data.Get(State,"accounts",null)).FirstOrDefault(account=>account.Is("id",key));return Data.Text(owner,"webStatus","closed");}
 public string TaskAccountName(Dictionary<string,object> n){string key=Data.Text(TaskFor(n),"accountId",accountId);var owner=Data.Items(Data.Get(State,"accounts",null)).FirstOrDefault(account=>account.Is("id",key));return owner==null?"未选择任务账号":Data.Text(owner,"cyraroName",Data.Text(owner,"name","豆包账号"));}
 /// 打开节点任务所绑定的账号浏览器，必要时先切换到该账号。
-public async Task OpenNodeAccount(Dictionary<string,object> n){var task=TaskFor(n);string key=task==null?"":Data.Text(task,"accountId","");if(key==""){Refresh();return;}if(key!=accountId){accounts.SelectedValue=key;RefreshAccounts();SelectAccount(key);}else await Refresh();var owner=Account();if(accountId!=key||owner==null)throw new InvalidOperationException("任务绑定的豆包账号已无法使用，请确认该账号仍存在后重试");await EnsureAccountBrowser(owner);}
+public async Task OpenNodeAccount(Dictionary<string,object> n){var task=TaskFor(n);string key=task==null?"":Data.Text(task,"accountId","");if(key==""){await Refresh();return;}if(key!=accountId){accounts.SelectedValue=key;RefreshAccounts();SelectAccount(key);}else await Refresh();var owner=Account();if(accountId!=key||owner==null)throw new InvalidOperationException("任务绑定的豆包账号已无法使用，请确认该账号仍存在后重试");await EnsureAccountBrowser(owner);}
 /// 把节点任务状态翻译成节点脚注的中文说明。
 public string NodeStatus(Dictionary<string,object> n){var task=TaskFor(n);if(task==null)return"等待开始";string status=StatusName(Data.Text(task,"status",""));
 // 运行中的任务若回复里带有预计时长，则一并显示。
