@@ -1,5 +1,5 @@
 # Stand-in for the local helper of 无限画布 (WelveBex): own code, written from the calls the desktop
-# client makes (src/source/WelveBex/Core.cs `Api`). Doubao itself (account browser windows, QR sign-in,
+# client makes (src/Core.cs `Api`). Doubao itself (account browser windows, QR sign-in,
 # video/image generation) is not rebuilt; accounts sign in on the next status check and jobs step
 # queued → running → succeeded, the "video" being stubs/placeholder.mp4. Python 3.11 stdlib only.
 # Start: python3 stubs/helper.py [--port N] [--data DIR] [--code CODE] [--settings FILE]
