@@ -25,7 +25,7 @@ public static class Data
         public static ICollection<string> Keys(object v)=>D(v).Keys;
         public static bool Is(this Dictionary<string,object> v,string key,string value)=>Text(v,key)==value;
         /// 节点最近的一个任务；没有时为 null。
-        public static Dictionary<string,object> NodeFor(object node,object jobs)=>node==null?null:Items(jobs).LastOrDefault(j=>Text(j,"nodeId")==Text(node,"id"));
+        public static Dictionary<string,object> LatestJob(object node,object jobs)=>node==null?null:Items(jobs).LastOrDefault(j=>Text(j,"nodeId")==Text(node,"id"));
         /// 两份 JSON 数据是否相同；数字按 15 位有效数字比较，本机算出的 double 与助手存回的同一个数视为相同。
         public static bool Same(object a,object b){Func<object,string> text=v=>Regex.Replace(Json.Serialize(v),@"(?<=[:,\[])-?\d+(\.\d+)?([eE][-+]?\d+)?(?=[,\]}])",m=>double.TryParse(m.Value,NumberStyles.Float,CultureInfo.InvariantCulture,out double n)?n.ToString("G15",CultureInfo.InvariantCulture):m.Value);return text(a)==text(b);}
     }

@@ -7,7 +7,7 @@ namespace WelveBex
 {
     public partial class Workspace : Window
     {
-        async System.Threading.Tasks.Task Init()
+        async System.Threading.Tasks.Task NewBoard()
         {
             await Save();
             Board = Data.D(await Client.Call("/api/canvases", "POST", Data.Obj()));
@@ -42,7 +42,7 @@ namespace WelveBex
             await LoadState(false);
         }
 
-        async System.Threading.Tasks.Task CloseLogin()
+        async System.Threading.Tasks.Task OpenLogin()
         {
             RequireAccount();
             await OpenAccountWithFeedback(accountId);

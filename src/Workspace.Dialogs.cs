@@ -101,7 +101,7 @@ namespace WelveBex
                 Width = 630,
                 Height = placeholder == null ? 258 : 286,
                 Background = Brushes.White,
-                BorderBrush = Sharp(),
+                BorderBrush = Ink(),
                 BorderThickness = new Thickness(2),
                 CornerRadius = Radius(30),
                 Effect = new DropShadowEffect
@@ -127,9 +127,9 @@ namespace WelveBex
             {
                 input = new TextBox { Text = value, Height = 58, FontSize = 18 };
                 input.Background = Brushes.White;
-                input.Foreground = Sharp();
-                input.CaretBrush = Sharp();
-                input.BorderBrush = Sharp();
+                input.Foreground = Ink();
+                input.CaretBrush = Ink();
+                input.BorderBrush = Ink();
                 input.BorderThickness = new Thickness(1);
                 input.Padding = new Thickness(17, 13, 17, 13);
                 var placeholderText = TextBlock(placeholder, 18, FontWeights.Medium, Color.FromRgb(0x64, 0x74, 0x8B));
@@ -144,13 +144,13 @@ namespace WelveBex
                 grid.Children.Add(input);
                 grid.Children.Add(placeholderText);
                 var wrapper = new Grid { Margin = new Thickness(0, 30, 0, 0) };
-                wrapper.Children.Add(Pixel(new SolidColorBrush(Color.FromRgb(0x0F, 0x17, 0x2A)), 0, 4, 0, 0));
+                wrapper.Children.Add(Pixel(Ink(), 0, 4, 0, 0));
                 wrapper.Children.Add(Pixel(new SolidColorBrush(Color.FromRgb(0x0F, 0x8A, 0x67)), 4, 8, 0, 0));
                 wrapper.Children.Add(grid);
                 root.Children.Add(wrapper);
             }
             var bar = new Grid { Height = 68, Margin = new Thickness(0, 30, 0, 0) };
-            var cancel = Button("取消", new SolidColorBrush(Color.FromRgb(0xF2, 0xF5, 0xF9)), Sharp(), 17, FontWeights.Bold);
+            var cancel = Button("取消", new SolidColorBrush(Color.FromRgb(0xF2, 0xF5, 0xF9)), Ink(), 17, FontWeights.Bold);
             cancel.Width = 112;
             cancel.HorizontalAlignment = HorizontalAlignment.Left;
             cancel.Click += delegate
@@ -162,9 +162,9 @@ namespace WelveBex
             ok.HorizontalAlignment = HorizontalAlignment.Right;
             ok.Click += save;
             bar.Children.Add(cancel);
-            bar.Children.Add(new Border { Height = 3, Margin = new Thickness(0, 3, 0, -3), Background = new SolidColorBrush(Color.FromRgb(0x0F, 0x17, 0x2A)) });
-            bar.Children.Add(new Border { Width = 3, Margin = new Thickness(111, 3, 0, -3), HorizontalAlignment = HorizontalAlignment.Left, Background = new SolidColorBrush(Color.FromRgb(0x0F, 0x17, 0x2A)) });
-            bar.Children.Add(new Border { Width = 3, Margin = new Thickness(0, 3, 111, -3), HorizontalAlignment = HorizontalAlignment.Right, Background = new SolidColorBrush(Color.FromRgb(0x0F, 0x17, 0x2A)) });
+            bar.Children.Add(new Border { Height = 3, Margin = new Thickness(0, 3, 0, -3), Background = Ink() });
+            bar.Children.Add(new Border { Width = 3, Margin = new Thickness(111, 3, 0, -3), HorizontalAlignment = HorizontalAlignment.Left, Background = Ink() });
+            bar.Children.Add(new Border { Width = 3, Margin = new Thickness(0, 3, 111, -3), HorizontalAlignment = HorizontalAlignment.Right, Background = Ink() });
             bar.Children.Add(ok);
             root.Children.Add(bar);
             shell.Child = root;

@@ -55,7 +55,7 @@ namespace WelveBex
             public MediaElement media;
             public bool active;
             public async void ShowVideoOutput(object sender,RoutedEventArgs args){active=true;try{var path=await card.owner.VideoPathFor(card.job);if(active){media.Source=new Uri(path);media.Play();}}catch{card.preview.Child=new TextBlock{Text="点击定位节点查看视频",Foreground=Brushes.Gray,HorizontalAlignment=HorizontalAlignment.Center,VerticalAlignment=VerticalAlignment.Center};}}
-            public void VideoOutput(object sender,RoutedEventArgs args){var pause=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(150)};pause.Tick+=delegate{pause.Stop();if(active){media.Pause();media.Position=TimeSpan.Zero;}};pause.Start();}
+            public void PauseVideoOutput(object sender,RoutedEventArgs args){var pause=new System.Windows.Threading.DispatcherTimer{Interval=TimeSpan.FromMilliseconds(150)};pause.Tick+=delegate{pause.Stop();if(active){media.Pause();media.Position=TimeSpan.Zero;}};pause.Start();}
             public void HideVideoOutput(object sender,RoutedEventArgs args){active=false;media.Close();}
         }
         sealed class CancelAction

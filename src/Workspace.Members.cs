@@ -78,7 +78,7 @@ namespace WelveBex
         /// 播放前切到节点任务所用的豆包账号。
         async Task PlayFollowsNodeAccount()
         {
-            string id = Data.Text(Data.NodeFor(Selected, Data.Get(State, "jobs")), "accountId");
+            string id = Data.Text(Data.LatestJob(Selected, Data.Get(State, "jobs")), "accountId");
             if (id == "" || id == accountId || Account(id) == null) return;
             await Client.SwitchAccount(id); accountId = id; WriteAccountChoice(id); RefreshAccountCards();
         }
@@ -111,7 +111,7 @@ namespace WelveBex
         }
         public void ButtonCommand(string name) => Find<Button>(name).RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
         string Ask(string title, string value) => InputDialog(title, "请输入新的" + title + "。", ref value, "保存", title) ? value : null;
-        static Brush Sharp() => new SolidColorBrush(Color.FromRgb(0x0F, 0x17, 0x2A));
+        static Brush Ink() => new SolidColorBrush(Color.FromRgb(0x0F, 0x17, 0x2A));
         static Border Pixel(Brush brush, double left, double top, double right, double bottom) => new Border { Background = brush, RenderTransform = new TranslateTransform(left - right, top - bottom) };
         static CornerRadius Radius(double radius) => new CornerRadius(radius);
         static string Hash(string file) { using (var sha = SHA256.Create()) using (var stream = File.OpenRead(file)) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }

@@ -74,16 +74,16 @@ await Play();}
 public async Task PlaySelectedVideo(){if(Selected==null)return;await Play();}
 async Task Play(){
 try{var token=WebContextChange.Capture(Selected);
-var current=Data.NodeFor(Selected,Data.Get(State,"jobs",null));if(current==null)throw new InvalidOperationException("请先选中已完成的节点");string path;try{
+var current=Data.LatestJob(Selected,Data.Get(State,"jobs",null));if(current==null)throw new InvalidOperationException("请先选中已完成的节点");string path;try{
 await PlayFollowsNodeAccount();token.AssertPlayable(Selected);
-current=Data.NodeFor(Selected,Data.Get(State,"jobs",null));if(current==null)throw new InvalidOperationException("请先选中已完成的节点");path=await VideoPathFor(current);
+current=Data.LatestJob(Selected,Data.Get(State,"jobs",null));if(current==null)throw new InvalidOperationException("请先选中已完成的节点");path=await VideoPathFor(current);
 }finally{videoCacheRequests.Remove(Data.Text(current,"videoUrl",""));}await PlayVideoFile(path,Data.Text(current,"id",""),true);}catch(Exception e){ShowError(e.Message);}}
 public async Task DownloadNode(Dictionary<string,object> node){try{RefreshLists();Select(node);await Download();}catch(Exception e){ShowError(e.Message);}}
 /// 与播放一样先取得缓存文件，再复制到用户选择的位置。
 async Task Download(){
-var token=WebContextChange.Capture(Selected);var current=Data.NodeFor(Selected,Data.Get(State,"jobs",null));if(current==null)throw new InvalidOperationException("请先选中已完成的节点");
+var token=WebContextChange.Capture(Selected);var current=Data.LatestJob(Selected,Data.Get(State,"jobs",null));if(current==null)throw new InvalidOperationException("请先选中已完成的节点");
 await PlayFollowsNodeAccount();token.AssertPlayable(Selected);
-current=Data.NodeFor(Selected,Data.Get(State,"jobs",null));if(current==null||Data.Text(current,"videoUrl","")=="")throw new InvalidOperationException("请先解析视频链接");
+current=Data.LatestJob(Selected,Data.Get(State,"jobs",null));if(current==null||Data.Text(current,"videoUrl","")=="")throw new InvalidOperationException("请先解析视频链接");
 var source=await VideoPathFor(current);if(ItemCount("download_cancel")>0){videoCacheRequests.Remove(Data.Text(current,"videoUrl",""));return;}
 if(string.IsNullOrEmpty(source)||!File.Exists(source))throw new InvalidOperationException("视频缓存已因任务变更失效，请重新下载");
 var dialog=new Microsoft.Win32.SaveFileDialog{FileName=Path.GetFileName(source),Filter="视频文件|*.mp4|所有文件|*.*"};

@@ -27,12 +27,12 @@ public class DataTests
     }
 
     [Fact]
-    public void NodeForFindsTheNodesLatestJob()
+    public void LatestJobFindsTheNodesLastJob()
     {
         var jobs = new object[] { Data.Obj("id", "j1", "nodeId", "n1"), Data.Obj("id", "j2", "nodeId", "n2"), Data.Obj("id", "j3", "nodeId", "n1") };
-        Assert.Equal("j3", Data.Text(Data.NodeFor(Data.Obj("id", "n1"), jobs), "id"));
-        Assert.Null(Data.NodeFor(Data.Obj("id", "n3"), jobs));
-        Assert.Null(Data.NodeFor(null, jobs));
+        Assert.Equal("j3", Data.Text(Data.LatestJob(Data.Obj("id", "n1"), jobs), "id"));
+        Assert.Null(Data.LatestJob(Data.Obj("id", "n3"), jobs));
+        Assert.Null(Data.LatestJob(null, jobs));
     }
 
     [Theory]
