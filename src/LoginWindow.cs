@@ -27,7 +27,7 @@ namespace WelveBex
         public LoginWindow()
         {
             WindowFrame.Apply(this); Loaded += async (sender, args) => { await Task.Delay(900); await AppUpdate.Check(this); }; Title = "登录 · 无限画布"; Icon = System.Windows.Media.Imaging.BitmapFrame.Create(new Uri(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "native", "app.ico"))); Width = 1000; Height = 700; MinWidth = 900; MinHeight = 650; WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            FontFamily = new System.Windows.Media.FontFamily("Microsoft YaHei UI"); FontSize = 12; Content = XamlReader.Parse(Ui); Grid particleRoot=(Grid)Content; particleRoot.Children.Insert(0,new ParticleField());
+            FontFamily = new System.Windows.Media.FontFamily("Microsoft YaHei UI"); FontSize = 12; Content = XamlReader.Parse(Ui); ((Grid)Content).Children.Insert(0,new ParticleField());
             var root = (FrameworkElement)Content;
             username = (TextBox)root.FindName("Username");
             registrationCode = (TextBox)root.FindName("RegistrationCode");

@@ -49,7 +49,7 @@ namespace WelveBex
             if(Testing || string.IsNullOrEmpty(id))return;
             try
             {
-                await Client.Call("/api/account-select","POST",Data.Obj(new object[]{"id",id}));
+                await Client.Call("/api/account-select","POST",Data.Obj("id",id));
                 if(id==accountId)Find<TextBlock>("Foot").Text="当前账号已在后台就绪";
             }
             catch(Exception ex){if(id==accountId)Find<TextBlock>("Foot").Text="后台打开账号失败："+ex.Message;}
@@ -71,12 +71,12 @@ namespace WelveBex
                 await Surface.LoadPictures();
                 foreach(var a in Data.Items(Data.Get(State,"accounts",null)).Where(x=>Data.Text(x,"status","")=="waiting_login"))
                 {
-                    var web=await Client.Call("/api/web-status","POST",Data.Obj(new object[]{"id",Data.Text(a,"id","")}));
+                    var web=await Client.Call("/api/web-status","POST",Data.Obj("id",Data.Text(a,"id","")));
                     foreach(var kv in Data.D(web)) a[kv.Key]=kv.Value;
-                    var accountId=Data.Text(a,"id","");
-                    if(Data.Text(a,"webStatus","")=="logged_in" && loginAccountsToHide.Remove(accountId))
+                    var id=Data.Text(a,"id","");
+                    if(Data.Text(a,"webStatus","")=="logged_in" && loginAccountsToHide.Remove(id))
                     {
-                        await Client.Call("/api/browser-view","POST",Data.Obj(new object[]{"id",accountId,"show",false}));    // 登录完成但仍停在窗口1时切到画布窗口
+                        await Client.Call("/api/browser-view","POST",Data.Obj("id",id,"show",false));    // 登录完成但仍停在窗口1时切到画布窗口
                         HeaderSection("canvas");
                         Show();
                         WindowState=WindowState.Normal;
@@ -86,7 +86,7 @@ namespace WelveBex
                 }
                 RefreshAccountCards();
                 foreach(var j in Data.Items(Data.Get(State,"jobs",null)).Where(x=>Data.Text(x,"status","")=="creating" && Data.Text(x,"videoUrl","")==""))
-                    await Client.Call("/api/job","POST",Data.Obj(new object[]{"id",Data.Text(j,"id",""),"accountId",Data.Text(j,"accountId",""),"syncVideo",false}));
+                    await Client.Call("/api/job","POST",Data.Obj("id",Data.Text(j,"id",""),"accountId",Data.Text(j,"accountId",""),"syncVideo",false));
                 st=await Client.Call("/api/state","GET");
                 data=Data.D(st);
                 State["jobs"]=Data.Get(data,"jobs",null);

@@ -71,7 +71,7 @@ namespace WelveBex
         }
         public async Task LoadState(bool loadBoard=true)
         {
-            State=await Client.State(); Dictionary<string,object> pool=Data.Get(State,"materials",null) as Dictionary<string,object>; if(pool!=null) pool=Data.Json.Deserialize<Dictionary<string,object>>(Data.Json.Serialize(pool));Materials=pool==null?new List<Dictionary<string,object>>():Data.Items(Data.Get(pool,"refs",null));user.Text=Data.Get((Dictionary<string,object>)State["pool"],"cyraroName",Data.Get((Dictionary<string,object>)State["pool"],"cyraroUserId","未登录"))+" 的星空";
+            State=await Client.State(); Dictionary<string,object> materials=Data.Get(State,"materials",null) as Dictionary<string,object>; if(materials!=null) materials=Data.Json.Deserialize<Dictionary<string,object>>(Data.Json.Serialize(materials));Materials=materials==null?new List<Dictionary<string,object>>():Data.Items(Data.Get(materials,"refs",null));user.Text=Data.Get(State["pool"],"cyraroName",Data.Get(State["pool"],"cyraroUserId","未登录"))+" 的星空";
             RefreshAccountCards();
             RefreshLists();
             var loadedProjects=Data.Items(State["projects"]);
@@ -128,12 +128,12 @@ namespace WelveBex
             var panel=new StackPanel{HorizontalAlignment=System.Windows.HorizontalAlignment.Stretch};
             var textPanel=new StackPanel{Margin=new System.Windows.Thickness(0,5,0,0)};
             System.Windows.Media.Imaging.BitmapSource source;
-            if(Surface.Pictures.TryGetValue(Data.Text(material,"image",""),out source))panel.Children.Add(new System.Windows.Controls.Image{Source=(System.Windows.Media.ImageSource)source,Height=124,Stretch=System.Windows.Media.Stretch.Uniform,HorizontalAlignment=System.Windows.HorizontalAlignment.Stretch,Margin=new System.Windows.Thickness(0)});
+            if(Surface.Pictures.TryGetValue(Data.Text(material,"image",""),out source))panel.Children.Add(new System.Windows.Controls.Image{Source=source,Height=124,Stretch=System.Windows.Media.Stretch.Uniform,HorizontalAlignment=System.Windows.HorizontalAlignment.Stretch,Margin=new System.Windows.Thickness(0)});
             else panel.Children.Add(new Border{Height=124,Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(40,40,40)),Margin=new System.Windows.Thickness(0)});
             var nameEditor=new TextBox{Text=Data.Text(material,"refName","素材"),FontSize=10,Height=24,Padding=new System.Windows.Thickness(4,3,4,3),Margin=new System.Windows.Thickness(0),BorderThickness=new System.Windows.Thickness(0),ToolTip="点击修改素材名称，Enter 保存，Esc 取消"};
             nameEditor.PreviewMouseDown += delegate {nameEditor.Focus();nameEditor.SelectAll();};
             nameEditor.LostKeyboardFocus += delegate {_=RenameMaterial(material,nameEditor.Text);};
-            nameEditor.KeyDown += delegate(object s,System.Windows.Input.KeyEventArgs k){Workspace owner=this;if(k.Key==System.Windows.Input.Key.Enter)owner.Surface.Focus();if(k.Key==System.Windows.Input.Key.Escape){nameEditor.Text=Data.Text(material,"refName","素材");owner.Surface.Focus();}};
+            nameEditor.KeyDown += delegate(object s,System.Windows.Input.KeyEventArgs k){if(k.Key==System.Windows.Input.Key.Enter)Surface.Focus();if(k.Key==System.Windows.Input.Key.Escape){nameEditor.Text=Data.Text(material,"refName","素材");Surface.Focus();}};
             textPanel.Children.Add(nameEditor);
             var category=new ComboBox{Height=32,Margin=new System.Windows.Thickness(0,3,0,0),Padding=new System.Windows.Thickness(4,2,4,2),FontSize=10,ToolTip="选择素材分类：人物、场景或道具"};
             foreach(string item in new[]{"未分类","人物","场景","道具"})category.Items.Add(item);
@@ -203,7 +203,7 @@ namespace WelveBex
         {
             var feedback=new StackPanel{Width=110};
             System.Windows.Media.Imaging.BitmapSource preview;
-            if(Surface.Pictures.TryGetValue(Data.Text(material,"image",""),out preview))feedback.Children.Add(new Image{Source=(System.Windows.Media.ImageSource)preview,Width=100,Height=82,Stretch=System.Windows.Media.Stretch.Uniform,Margin=new System.Windows.Thickness(0,0,0,6)});
+            if(Surface.Pictures.TryGetValue(Data.Text(material,"image",""),out preview))feedback.Children.Add(new Image{Source=preview,Width=100,Height=82,Stretch=System.Windows.Media.Stretch.Uniform,Margin=new System.Windows.Thickness(0,0,0,6)});
             feedback.Children.Add(new TextBlock{Text=Data.Text(material,"refName","素材"),Foreground=System.Windows.Media.Brushes.White,FontSize=11,TextTrimming=System.Windows.TextTrimming.CharacterEllipsis});
             var popup=new System.Windows.Controls.Primitives.Popup{AllowsTransparency=true,IsHitTestVisible=false,Placement=System.Windows.Controls.Primitives.PlacementMode.AbsolutePoint,Child=new Border{Background=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(245,38,38,38)),BorderBrush=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(182,182,182)),BorderThickness=new System.Windows.Thickness(.6),CornerRadius=new System.Windows.CornerRadius(12),Padding=new System.Windows.Thickness(12),Child=feedback}};
             System.Windows.GiveFeedbackEventHandler feedbackHandler=new System.Windows.GiveFeedbackEventHandler(delegate(object sender,System.Windows.GiveFeedbackEventArgs events){System.Drawing.Point cursor=System.Windows.Forms.Control.MousePosition;popup.HorizontalOffset=cursor.X+16;popup.VerticalOffset=cursor.Y-feedback.ActualHeight*.18;Surface.MaterialDropPoint=Surface.ScreenToWorldPoint(System.Windows.Forms.Control.MousePosition);Surface.InvalidateVisual();events.UseDefaultCursors=true;events.Handled=true;});
