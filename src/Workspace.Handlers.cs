@@ -7,17 +7,15 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Collections.Generic;
-using WinForms = System.Windows.Forms;
-using MediaPoint = System.Windows.Point;
 
 namespace WelveBex
 {
     public partial class Workspace : Window
     {
         #region 工作台
-        public async Task ImportMaterial(string[] paths, MediaPoint? point)
+        public async Task ImportMaterial(string[] paths, Point? point)
         {
-            var p=point==null? Surface.World(new MediaPoint(40,40)) : point.Value;
+            var p=point==null? Surface.World(new Point(40,40)) : point.Value;
             int i=0;
             foreach(var path in paths)
             {
@@ -27,7 +25,7 @@ namespace WelveBex
                 var data="data:image/"+(ext==".png"?"png":ext==".webp"?"webp":"jpeg")+";base64,"+Convert.ToBase64String(File.ReadAllBytes(path));
                 var resp=await Client.Call("/api/upload","POST",Data.Obj("canvasId",Data.Text(Board,"id",""),"data",data));
                 var mat=Data.D(resp); mat["refName"]=Path.GetFileNameWithoutExtension(path);
-                PlaceMaterial(mat,new MediaPoint(p.X+(i%3)*260,p.Y+(i/3)*200)); i++;
+                PlaceMaterial(mat,new Point(p.X+(i%3)*260,p.Y+(i/3)*200)); i++;
             }
             await Save(); await Surface.LoadPictures();
         }
@@ -72,7 +70,7 @@ namespace WelveBex
             public Workspace owner;
             public void EditorHandle(object sender,MouseButtonEventArgs args){owner.editorDragPoint=args.GetPosition(owner.Find<Grid>("CanvasHost"));owner.draggingEditor=true;grip.CaptureMouse();args.Handled=true;}
             public void EditorHandleEnd(object sender,MouseButtonEventArgs args){owner.draggingEditor=false;grip.ReleaseMouseCapture();args.Handled=true;}
-            public void EditorSize(object sender,MouseButtonEventArgs args){var edge=owner.EditorEdge(args.GetPosition(panel),panel);if(edge==0)return;owner.editorResizeEdges=edge;owner.resizePointer=args.GetPosition(owner.Find<Grid>("CanvasHost"));owner.resizeSize=new MediaPoint(owner.editorWidth,owner.editorHeight);owner.resizeOffset=new MediaPoint(owner.editorOffsetX,owner.editorOffsetY);panel.CaptureMouse();args.Handled=true;}
+            public void EditorSize(object sender,MouseButtonEventArgs args){var edge=owner.EditorEdge(args.GetPosition(panel),panel);if(edge==0)return;owner.editorResizeEdges=edge;owner.resizePointer=args.GetPosition(owner.Find<Grid>("CanvasHost"));owner.resizeSize=new Point(owner.editorWidth,owner.editorHeight);owner.resizeOffset=new Point(owner.editorOffsetX,owner.editorOffsetY);panel.CaptureMouse();args.Handled=true;}
             public void EditorResize(object sender,MouseEventArgs args){if(owner.editorResizeEdges!=0&&args.LeftButton==MouseButtonState.Pressed){var p=args.GetPosition(owner.Find<Grid>("CanvasHost"));var dx=(p.X-owner.resizePointer.X)/owner.Surface.Zoom;var dy=(p.Y-owner.resizePointer.Y)/owner.Surface.Zoom;owner.ResizeFloatingEditor(owner.resizeSize.X+((owner.editorResizeEdges&1)!=0?-dx:(owner.editorResizeEdges&2)!=0?dx:0),owner.resizeSize.Y+((owner.editorResizeEdges&4)!=0?-dy:(owner.editorResizeEdges&8)!=0?dy:0));owner.editorOffsetX=owner.resizeOffset.X+((owner.editorResizeEdges&1)!=0?owner.resizeSize.X-owner.editorWidth:0);owner.editorOffsetY=owner.resizeOffset.Y+((owner.editorResizeEdges&4)!=0?owner.resizeSize.Y-owner.editorHeight:0);owner.PositionFloatingEditor();args.Handled=true;return;}
             var edge=owner.EditorEdge(args.GetPosition(panel),panel);if(edge==0)panel.ClearValue(FrameworkElement.CursorProperty);else panel.Cursor=(edge==5||edge==10)?Cursors.SizeNWSE:(edge==6||edge==9)?Cursors.SizeNESW:((edge&3)!=0)?Cursors.SizeWE:Cursors.SizeNS;}
             public void EditorSizeEnd(object sender,MouseButtonEventArgs args){if(owner.editorResizeEdges==0)return;owner.editorResizeEdges=0;panel.ReleaseMouseCapture();args.Handled=true;}

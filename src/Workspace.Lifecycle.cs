@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Web.Script.Serialization;
-using Forms = System.Windows.Forms;
 
 namespace WelveBex
 {
